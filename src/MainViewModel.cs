@@ -158,7 +158,7 @@ public sealed class MainViewModel : ObservableObject
         }
         foreach (var k in new[] { "items", "records", "data", "results", "rows" })
         {
-            if (obj.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.Array)
+            if (obj.ValueKind == JsonValueKind.Object && obj.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.Array)
             {
                 foreach (var e in v.EnumerateArray()) list.Add(e);
                 return list;
@@ -255,6 +255,8 @@ public sealed class MainViewModel : ObservableObject
     {
         _api.ClearSession();
         _sync?.Stop();
+        // No module stays selected, so the next sign-in selects and loads the first one again.
+        SelectedModule = null;
         Rows = null!;
         ViewTitle = "";
         Email = "";
