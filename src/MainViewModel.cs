@@ -119,9 +119,14 @@ public sealed class MainViewModel : ObservableObject
     public string Error { get => _error; set { if (Set(ref _error, value)) OnPropertyChanged(nameof(HasError)); } }
     public bool HasError => !string.IsNullOrEmpty(_error);
 
+    // Each load takes a new number, and Logout moves it on too, so a response that arrives after a
+    // newer load or a sign-out is dropped instead of overwriting the table.
+    private int _loadId;
+
     private async Task LoadSelectedAsync()
     {
         if (SelectedModule == null || !IsAuthenticated) return;
+        var id = ++_loadId;
         // The module is captured before the await, so the title, path and messages all refer to
         // one module even if the selection changes mid-request.
         var m = SelectedModule;
@@ -131,17 +136,19 @@ public sealed class MainViewModel : ObservableObject
         try
         {
             var data = await _api.GetJsonAsync(m.Path);
+            if (id != _loadId) return;
             var rows = ExtractArray(data);
             Rows = BuildTable(rows).DefaultView;
             Status = rows.Count + " record(s)";
         }
         catch (ApiException ex)
         {
+            if (id != _loadId) return;
             Error = "Could not load " + m.Label + ": " + ex.Message;
             Rows = null!;
             Status = "";
         }
-        catch (Exception ex) { Error = ex.Message; Rows = null!; Status = ""; }
+        catch (Exception ex) { if (id != _loadId) return; Error = ex.Message; Rows = null!; Status = ""; }
     }
 
     /// <summary>
@@ -217,8 +224,8 @@ public sealed class MainViewModel : ObservableObject
             case JsonValueKind.False: return "No";
             case JsonValueKind.Array: return v.GetArrayLength() + " item(s)";
             case JsonValueKind.Object:
-                // A nested object is shown by its "name" property when it has one.
-                return v.TryGetProperty("name", out var n) ? n.GetString() ?? "{...}" : "{...}";
+                // A nested object is shown by its "name" property when that is a string.
+                return v.TryGetProperty("name", out var n) && n.ValueKind == JsonValueKind.String ? n.GetString()! : "{...}";
             default: return "";
         }
     }
@@ -255,10 +262,13 @@ public sealed class MainViewModel : ObservableObject
     {
         _api.ClearSession();
         _sync?.Stop();
+        _loadId++;
         // No module stays selected, so the next sign-in selects and loads the first one again.
         SelectedModule = null;
         Rows = null!;
         ViewTitle = "";
+        // A load dropped above would leave its "Loading" text on the sign-in panel.
+        Status = "";
         Email = "";
         IsAuthenticated = false;
     }
