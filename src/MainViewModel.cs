@@ -14,7 +14,7 @@ public sealed class MainViewModel : ObservableObject
     private readonly ApiClient _api;
     private readonly UpdateService _updater;
     private const string Version = "1.0.0";
-    private DispatcherTimer? _sync;
+    private readonly DispatcherTimer _sync;
 
     public MainViewModel()
     {
@@ -92,7 +92,7 @@ public sealed class MainViewModel : ObservableObject
             // This must come after IsAuthenticated is set to true. The setter starts a load, and
             // LoadSelectedAsync returns early while not authenticated.
             if (Modules.Count > 0) SelectedModule = Modules[0];
-            _sync?.Start();
+            _sync.Start();
         }
         catch (ApiException ex)
         {
@@ -145,10 +145,10 @@ public sealed class MainViewModel : ObservableObject
         {
             if (id != _loadId) return;
             Error = "Could not load " + m.Label + ": " + ex.Message;
-            Rows = null!;
+            Rows = null;
             Status = "";
         }
-        catch (Exception ex) { if (id != _loadId) return; Error = ex.Message; Rows = null!; Status = ""; }
+        catch (Exception ex) { if (id != _loadId) return; Error = ex.Message; Rows = null; Status = ""; }
     }
 
     /// <summary>
@@ -261,11 +261,11 @@ public sealed class MainViewModel : ObservableObject
     private void Logout()
     {
         _api.ClearSession();
-        _sync?.Stop();
+        _sync.Stop();
         _loadId++;
         // No module stays selected, so the next sign-in selects and loads the first one again.
         SelectedModule = null;
-        Rows = null!;
+        Rows = null;
         ViewTitle = "";
         // A load dropped above would leave its "Loading" text on the sign-in panel.
         Status = "";
